@@ -50,7 +50,7 @@ public sealed class ChatDienst
     }
     /// <summary>Bei der Standard-KI bleibt alles im Haus — nichts wird anonymisiert.</summary>
     public bool AnonErzwungen => _modell == "lokal";
-    public IReadOnlyList<(string Schluessel, string Name)> Modelle { get; private set; } = [("claude", "Claude")];
+    public IReadOnlyList<(string Wert, string Name)> Modelle { get; private set; } = [("claude", "Claude")];
     /// <summary>Angaben werden bei der nächsten Nachfrage ersetzt — Name, Firma, Adresse.</summary>
     public bool Anonymisieren { get; set; }
     public string NeuereFassung { get; private set; } = "";
@@ -60,7 +60,7 @@ public sealed class ChatDienst
     public const int MaxAnhangZeichen = 60_000;
 
     /// <summary>Mitgegebene Dateien, noch nicht mit der Frage abgeschickt.</summary>
-    public List<(string Name, string Text, bool Bild)> Anhaenge { get; } = [];
+    public List<(string Name, string Text, bool Gescannt)> Anhaenge { get; } = [];
 
     /// <summary>
     /// Null until a request reports how many details were replaced. Reset when a conversation is
@@ -136,7 +136,7 @@ public sealed class ChatDienst
         if (liste.Count == 0) return;
         Modelle = liste;
         // Beim ersten Start gibt es noch keinen gemerkten Wert. Ein alter darf nicht stehenbleiben.
-        if (Modelle.All(m => m.Schluessel != Modell)) Modell = Modelle[0].Schluessel;
+        if (Modelle.All(m => m.Wert != Modell)) Modell = Modelle[0].Wert;
         Melden();
     }
 
