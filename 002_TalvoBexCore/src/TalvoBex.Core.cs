@@ -100,7 +100,7 @@ public sealed class AssistClient
 
             // Each line is one server-sent event line. Blank lines and comment lines fall through
             // the data: filter below.
-            while (!leser.EndOfStream)
+            while (true)
             {
                 // This check is also made between lines, so a cancel takes effect even when the
                 // server sends lines quickly.

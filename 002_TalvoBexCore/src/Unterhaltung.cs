@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
+using System.Text.RegularExpressions;
 
 namespace TalvoBex.Core;
 
@@ -45,6 +46,8 @@ public sealed class Unterhaltung
     public void TitelAusInhalt()
     {
         var text = Beitraege.FirstOrDefault(b => b.Rolle == "user")?.Text?.Trim();
+        // Mitgeschickte Dateien stehen als <datei>-Blöcke vor der Frage; der Titel kommt aus der Frage.
+        text = Regex.Replace(text ?? "", "<datei name=\"[^\"]*\">.*?</datei>\\s*", "", RegexOptions.Singleline);
         // With no own post or only whitespace, the previous title stays unchanged.
         if (string.IsNullOrEmpty(text)) return;
         var zeile = text.Split('\n')[0].Trim();

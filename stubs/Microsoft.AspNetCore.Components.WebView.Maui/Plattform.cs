@@ -176,7 +176,7 @@ public static class Plattform
     {
         private static readonly string Name = Assembly.GetEntryAssembly()?.GetName().Name ?? "App";
 
-        public string AppDataDirectory { get; } = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), Name);
+        public string AppDataDirectory { get; } = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData, Environment.SpecialFolderOption.Create), Name);
 
         public string CacheDirectory { get; } = Path.Combine(Path.GetTempPath(), Name);
 

@@ -34,13 +34,13 @@ public sealed class ChatDienst
             // Without this early return, setting the same value again would still reset
             // Anonymisieren from the remembered wish.
             if (_modell == value) return;
+            // The user's choice is kept in _anonWunsch while the local model forces
+            // anonymisation off. It is restored when switching back to another model.
+            if (!AnonErzwungen) _anonWunsch = Anonymisieren;
             _modell = value;
             // Bei der Standard-KI (lokal) wird nichts anonymisiert — die bleibt im Haus.
             if (AnonErzwungen)
             {
-                // The user's choice is kept in _anonWunsch while the local model forces
-                // anonymisation off. It is restored when switching back to another model.
-                _anonWunsch = Anonymisieren;
                 Anonymisieren = false;
                 return;
             }
@@ -196,7 +196,8 @@ public sealed class ChatDienst
 
     public void NeueUnterhaltung()
     {
-        var u = new Unterhaltung();
+        // Die neue Unterhaltung übernimmt, was der Haken gerade zeigt (bei lokal den gemerkten Wunsch).
+        var u = new Unterhaltung { Anonymisieren = AnonErzwungen ? _anonWunsch : Anonymisieren };
         Unterhaltungen.Insert(0, u);
         Oeffnen(u);
     }

@@ -1211,6 +1211,7 @@ public class Chat : ComponentBase, IDisposable
             await Dienst.AufnahmePruefenAsync();
         }
         await Dienst.ModelleLadenAsync();
+        await VoreinstellungenAnwenden();
         // Polls every 250 ms and re-renders only while a request is running, so step timers and
         // streamed text keep moving even when the service raises no event. The callback runs on a
         // pool thread, so Aktualisieren goes through InvokeAsync.
@@ -1229,7 +1230,11 @@ public class Chat : ComponentBase, IDisposable
     /// </summary>
     private void Aktualisieren() => _ = InvokeAsync(StateHasChanged);
 
-    private void Neu() => Dienst.NeueUnterhaltung();
+    private async Task Neu()
+    {
+        Dienst.NeueUnterhaltung();
+        await VoreinstellungenAnwenden();
+    }
 
     /// <summary>
     /// Starts a new conversation in image mode and switches to the "openai" model only if it is
@@ -1238,6 +1243,7 @@ public class Chat : ComponentBase, IDisposable
     private async Task BildStarten()
     {
         Dienst.NeueUnterhaltung();
+        await VoreinstellungenAnwenden();
         if (Dienst.Modelle.Any(m => m.Wert == "openai"))
         {
             Dienst.Modell = "openai";
@@ -1689,6 +1695,10 @@ public class Chat : ComponentBase, IDisposable
     /// </summary>
     private async Task PresetNehmen(Bildpreset v)
     {
+        // The style is reset to the first entry through the property setter first. That setter
+        // overwrites Format and Transparent with that style's values, so the preset's own values
+        // are set after it.
+        StilName = Bildstil.Alle[0].Name;
         Frage = v.Prompt;
         Transparent = v.Transparent;
         Qualitaet = v.Qualitaet;
@@ -1696,10 +1706,6 @@ public class Chat : ComponentBase, IDisposable
         {
             Format = v.Format;
         }
-        // The style is reset to the first entry through the property setter. That setter
-        // overwrites Format and Transparent with that style's values, so when a preset supplies
-        // its own values, those are lost.
-        StilName = Bildstil.Alle[0].Name;
         PresetHinweis = v.Hinweis;
         PresetsOffen = false;
         await Task.Yield();
@@ -1826,6 +1832,25 @@ public class Chat : ComponentBase, IDisposable
                 await Js.InvokeVoidAsync("talvobex.schrift", schrift);
             }
 
+            // The restored values change state outside an event handler, so a render has to be
+            // requested explicitly. A failure in any single call skips all later restores without
+            // an error message.
+            StateHasChanged();
+        }
+        catch
+        {
+        }
+    }
+
+    /// <summary>
+    /// The saved defaults of Einstellungen for a new or still empty conversation: after the models
+    /// are loaded, so a remembered model can be checked against them, and on every new
+    /// conversation. A failure in any single call skips the rest without an error message.
+    /// </summary>
+    private async Task VoreinstellungenAnwenden()
+    {
+        try
+        {
             var modell = await Js.InvokeAsync<string>("talvobex.gemerkt", "talvobex.modell");
             // A remembered model is applied only if the server still offers it and the current
             // conversation has no posts yet. This matches ModellFest, which locks the model once a
@@ -1842,9 +1867,6 @@ public class Chat : ComponentBase, IDisposable
             {
                 Dienst.Anonymisieren = true;
             }
-            // The restored values change state outside an event handler, so a render has to be
-            // requested explicitly. A failure in any single call skips all later restores without
-            // an error message.
             StateHasChanged();
         }
         catch
