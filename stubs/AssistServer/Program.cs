@@ -216,7 +216,8 @@ app.MapPost("/api/sprache", async (HttpRequest r) =>
     if ((await r.ReadFormAsync()).Files["datei"] is not { } datei) return Fehler(400, "Es kam keine Aufnahme an.");
     using var puffer = new MemoryStream();
     await datei.CopyToAsync(puffer);
-    return Results.Json(new { text = $"(Der Stellvertreter erkennt keine Sprache. Ihre Aufnahme war {Werkstatt.Dauer(puffer.ToArray()):0.0} Sekunden lang.)" });
+    var sekunden = Werkstatt.Dauer(puffer.ToArray()).ToString("0.0", System.Globalization.CultureInfo.InvariantCulture).Replace('.', ',');
+    return Results.Json(new { text = $"(Der Stellvertreter erkennt keine Sprache. Ihre Aufnahme war {sekunden} Sekunden lang.)" });
 });
 
 app.MapPost("/api/bild", async (HttpRequest r) =>

@@ -55,7 +55,7 @@ public static class Plattform
         var adresse = server.Urls.First();
         Console.WriteLine($"Fenster „{fenster.Title}“: {adresse}/");
         if (Environment.GetEnvironmentVariable("BROWSER") is { Length: > 0 } browser)
-            System.Diagnostics.Process.Start(browser, adresse + "/");
+            System.Diagnostics.Process.Start(browser, [adresse + "/"]);
         await server.WaitForShutdownAsync();
     }
 
@@ -200,7 +200,7 @@ public static class Plattform
         {
             Console.WriteLine("Öffnen: " + ziel);
             var xdg = (Environment.GetEnvironmentVariable("PATH") ?? "").Split(':').Select(p => Path.Combine(p, "xdg-open")).FirstOrDefault(File.Exists);
-            if (xdg is not null) System.Diagnostics.Process.Start(xdg, ziel);
+            if (xdg is not null) System.Diagnostics.Process.Start(xdg, [ziel]);
             return Task.FromResult(true);
         }
     }

@@ -186,6 +186,8 @@ internal static class Satz
         }
         else
         {
+            // MigraDoc legt Rand und Fläche um den Einzug herum: der Innenabstand rückt darum mit ein.
+            links += z.InnenLinks; rechts += z.InnenRechts;
             Schmuecken(p.Format.Shading, p.Format.Borders, z);
             p.Format.Borders.DistanceFromTop = Unit.FromPoint(z.InnenOben);
             p.Format.Borders.DistanceFromBottom = Unit.FromPoint(z.InnenUnten);

@@ -40,8 +40,10 @@ window.talvobex = (() => {
             try {
                 const strom = await navigator.mediaDevices.getUserMedia({ audio: true });
                 const rekorder = new MediaRecorder(strom, { mimeType: 'audio/webm' });
-                aufnahme = { strom, rekorder, teile: [], beginn: Date.now(), klang: null };
-                rekorder.ondataavailable = e => aufnahme?.teile.push(e.data);
+                const teile = [];
+                // Das letzte Stück kommt erst nach stop(), wenn aufnahme schon geräumt ist.
+                rekorder.ondataavailable = e => teile.push(e.data);
+                aufnahme = { strom, rekorder, teile, beginn: Date.now(), klang: null };
                 rekorder.start();
                 return 'laeuft';
             } catch (e) {
