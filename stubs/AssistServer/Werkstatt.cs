@@ -1,3 +1,4 @@
+// Teil des Stellvertreters für den KI-Server der Organisation (siehe Program.cs): was er statt KI, Bild- und Spracherkennung tut.
 using System.Security.Cryptography;
 using System.Text;
 using System.Text.RegularExpressions;

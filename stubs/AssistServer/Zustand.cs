@@ -1,3 +1,4 @@
+// Teil des Stellvertreters für den KI-Server der Organisation (siehe Program.cs): sein Stand im Speicher.
 using System.Security.Cryptography;
 using System.Text.RegularExpressions;
 
