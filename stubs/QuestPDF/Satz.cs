@@ -16,6 +16,9 @@ internal static class Satz
 {
     static Satz() => GlobalFontSettings.FontResolver = new Schriften();
 
+    // PdfSharpCore hält Schriften und Einstellungen global: ein Dokument nach dem anderen.
+    private static readonly Lock Sperre = new();
+
     /// <summary>Verfügbare Breite, linker Einzug und geerbte Schrift an einer Stelle des Baums.</summary>
     private sealed record Lage(double Breite, double Einzug, TextStyle Stil);
 
@@ -31,7 +34,7 @@ internal static class Satz
 
     internal static byte[] Pdf(Q.Document d)
     {
-        lock (typeof(Satz))
+        lock (Sperre)
         {
             var doc = new MigraDocCore.DocumentObjectModel.Document();
             foreach (var seite in d.Seiten) SeiteSetzen(doc, seite);
@@ -49,8 +52,7 @@ internal static class Satz
     {
         var breite = seite.Groesse.Width - 2 * seite.Rand;
         var hoehe = seite.Groesse.Height - 2 * seite.Rand;
-        var lage = new Lage(breite, 0, new TextStyle { Groesse = 12, Familie = "DejaVu Sans", Zeilenhoehe = 1.2f }.Ueber(new TextStyle()));
-        lage = lage with { Stil = seite.Stil.Ueber(lage.Stil) };
+        var lage = new Lage(breite, 0, seite.Stil.Ueber(new TextStyle { Groesse = 12, Familie = "DejaVu Sans", Zeilenhoehe = 1.2f }));
 
         // Abstände um den Inhalt gelten auf jeder Seite, darum gehen sie in die Seitenränder.
         var inhalt = seite.Inhalt;
