@@ -21,8 +21,11 @@ object Kosten(string? modell, int zeichenEin, int zeichenAus)
     var euro = m.Euro(zeichenEin / 4, zeichenAus / 4);
     return new { euro, kostenlos = euro == 0 };
 }
-Guid? Sitzung(JsonElement a, bool anonym)
-    => anonym ? st.Sitzung(a.TryGetProperty("sitzung", out var s) && s.ValueKind == JsonValueKind.String ? s.GetGuid() : null).Id : null;
+// Die Platzhalter-Sitzung der Anfrage, wenn sie anonymisiert wird; sonst null.
+Sitzung? Sitzung(JsonElement a)
+    => st.Anonymisiert(a.GetProperty("modell").GetString(), a.GetProperty("anonymisieren").GetBoolean())
+        ? st.Sitzung(a.TryGetProperty("sitzung", out var s) && s.ValueKind == JsonValueKind.String ? s.GetGuid() : null)
+        : null;
 
 app.MapGet("/api/health", () => new { mandant = st.Mandant });
 
@@ -77,11 +80,10 @@ app.MapPost("/api/chat", async (HttpContext ctx) =>
         await ctx.Response.Body.FlushAsync(ctx.RequestAborted);
     }
 
-    Sitzung? sitzung = null;
-    if (st.Anonymisiert(modell.Id, a.GetProperty("anonymisieren").GetBoolean()))
+    var sitzung = Sitzung(a);
+    if (sitzung is not null)
     {
         await Melden(new { phase = new { id = "anonymisieren", text = "Angaben werden ersetzt" } });
-        sitzung = st.Sitzung(Sitzung(a, true));
         var ersetzt = texte.Select(t => sitzung.Ersetzen(t.Text)).ToList();
         frage = sitzung.Ersetzen(frage).Text;
         await Melden(new { anon = new { ersetzungen = ersetzt.Sum(e => e.Anzahl), llmGenutzt = false, sitzung = sitzung.Id } });
@@ -121,7 +123,7 @@ app.MapPost("/api/prompthilfe", async (HttpRequest r) =>
     var a = await r.ReadFromJsonAsync<JsonElement>();
     var modell = a.GetProperty("modell").GetString();
     var (vorschlag, begruendung) = Werkstatt.Prompthilfe(a.GetProperty("frage").GetString() ?? "", a.GetProperty("kritik").GetString() ?? "");
-    return Results.Json(new { vorschlag, begruendung, kosten = Kosten(modell, a.ToString().Length, vorschlag.Length), sitzung = Sitzung(a, st.Anonymisiert(modell, a.GetProperty("anonymisieren").GetBoolean())) });
+    return Results.Json(new { vorschlag, begruendung, kosten = Kosten(modell, a.ToString().Length, vorschlag.Length), sitzung = Sitzung(a)?.Id });
 });
 
 app.MapPost("/api/assistent/fragen", async (HttpRequest r) =>
@@ -130,7 +132,7 @@ app.MapPost("/api/assistent/fragen", async (HttpRequest r) =>
     var a = await r.ReadFromJsonAsync<JsonElement>();
     var modell = a.GetProperty("modell").GetString();
     var (verstanden, fragen) = Werkstatt.Rueckfragen(a.GetProperty("wunsch").GetString() ?? "");
-    return Results.Json(new { ergebnis = new { verstanden, fragen }, kosten = Kosten(modell, a.ToString().Length, verstanden.Length), sitzung = Sitzung(a, st.Anonymisiert(modell, a.GetProperty("anonymisieren").GetBoolean())) });
+    return Results.Json(new { ergebnis = new { verstanden, fragen }, kosten = Kosten(modell, a.ToString().Length, verstanden.Length), sitzung = Sitzung(a)?.Id });
 });
 
 app.MapPost("/api/assistent/dateiideen", async (HttpRequest r) =>
@@ -139,7 +141,7 @@ app.MapPost("/api/assistent/dateiideen", async (HttpRequest r) =>
     var a = await r.ReadFromJsonAsync<JsonElement>();
     var modell = a.GetProperty("modell").GetString();
     var (erkannt, vorschlaege) = Werkstatt.Dateiideen(a.GetProperty("dateiname").GetString() ?? "", a.GetProperty("format").GetString() ?? "", a.GetProperty("text").GetString() ?? "");
-    return Results.Json(new { ergebnis = new { erkannt, vorschlaege }, kosten = Kosten(modell, a.ToString().Length, erkannt.Length), sitzung = Sitzung(a, st.Anonymisiert(modell, a.GetProperty("anonymisieren").GetBoolean())) });
+    return Results.Json(new { ergebnis = new { erkannt, vorschlaege }, kosten = Kosten(modell, a.ToString().Length, erkannt.Length), sitzung = Sitzung(a)?.Id });
 });
 
 app.MapGet("/api/steckbrief", (HttpRequest r) => st.Angemeldet(r) is { } p
