@@ -38,14 +38,22 @@ public class OberflaecheTests
         Assert.Empty(cut.FindAll(".aufnahme footer button.leise"));
     }
 
-    [Fact]
-    public async Task Sperrseite_fordert_den_Code_an_und_schaltet_frei()
+    /// <summary>Gesperrt, bis ein Code bestätigt ist; Abmelden sperrt wieder.</summary>
+    private static Umgebung Gesperrt()
     {
         var u = new Umgebung();
         var frei = false;
         u.Server.Wege["GET api/freigabe"] = _ => Gegenstelle.Json(frei ? """{"erlaubt":true}""" : """{"erlaubt":false}""");
         u.Server.Wege["POST api/steckbrief/code"] = _ => Gegenstelle.Json("{}");
         u.Server.Wege["POST api/steckbrief/bestaetigen"] = _ => { frei = true; return Gegenstelle.Json("""{"zugang":"z-1"}"""); };
+        u.Server.Wege["POST api/abmelden"] = _ => { frei = false; return Gegenstelle.Json("{}"); };
+        return u;
+    }
+
+    [Fact]
+    public async Task Sperrseite_fordert_den_Code_an_und_schaltet_frei()
+    {
+        var u = Gesperrt();
         using var ctx = u.Oberflaeche();
         var cut = Starten(ctx, u);
 
@@ -58,6 +66,25 @@ public class OberflaecheTests
         Assert.Equal("123 456", u.Server.Leib("POST api/steckbrief/bestaetigen").GetProperty("code").GetString());
         Assert.Empty(cut.FindAll(".gesperrt"));
         Assert.NotNull(cut.Find(".rahmen"));
+    }
+
+    [Fact]
+    public async Task Nach_Anmeldung_und_Abmeldung_beginnt_die_Sperrseite_bei_der_Adresse()
+    {
+        var u = Gesperrt();
+        using var ctx = u.Oberflaeche();
+        var cut = Starten(ctx, u);
+        cut.Find(".gesperrt input.freifeld").Input("anna@firma.de");
+        await cut.Find(".gesperrt button").ClickAsync(new());
+        cut.Find("input.codefeld").Input("123456");
+        await Knopf(cut, "Freischalten").ClickAsync(new());
+
+        cut.Find("button.frage").Click();
+        Knopf(cut, "Abmelden …").Click();
+        await Knopf(cut, "Ja, abmelden").ClickAsync(new());
+
+        Assert.NotNull(cut.Find(".gesperrt input.freifeld"));
+        Assert.Empty(cut.FindAll("input.codefeld"));
     }
 
     [Fact]
@@ -81,6 +108,24 @@ public class OberflaecheTests
         await cut.Find("button.neu.bild").ClickAsync(new());
         Assert.Equal(2, cut.FindAll(".eintrag").Count);
         Assert.Equal(("openai", "Erzeugen"), (u.Dienst.Modell, cut.Find("button.senden").TextContent));
+    }
+
+    [Fact]
+    public async Task Neue_Unterhaltung_nach_einem_Bild_fragt_wieder_im_Text()
+    {
+        var u = new Umgebung();
+        u.Server.Wege["POST api/bild"] = _ => Gegenstelle.Json("""{"bild":"iVBORw0KGgo="}""");
+        using var ctx = u.Oberflaeche();
+        var cut = Starten(ctx, u);
+        await cut.Find("button.neu.bild").ClickAsync(new());
+        await Fragen(cut, "Ein Leuchtturm");
+
+        await cut.Find("button.neu").ClickAsync(new());
+        Assert.Equal("Senden", cut.Find("button.senden").TextContent);
+        await Fragen(cut, "Wie beantrage ich Urlaub?");
+
+        Assert.Equal("Wie beantrage ich Urlaub?", u.Server.Leib("POST api/chat").GetProperty("nachrichten")[0].GetProperty("text").GetString());
+        Assert.Single(u.Server.Anfragen, a => a.Weg == "POST api/bild");
     }
 
     [Fact]

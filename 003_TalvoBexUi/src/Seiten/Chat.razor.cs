@@ -1233,6 +1233,7 @@ public class Chat : ComponentBase, IDisposable
     private async Task Neu()
     {
         Dienst.NeueUnterhaltung();
+        Bildmodus = false;
         await VoreinstellungenAnwenden();
     }
 
@@ -1326,6 +1327,8 @@ public class Chat : ComponentBase, IDisposable
         try
         {
             await Dienst.SteckbriefBestaetigenAsync(FreiEmail.Trim(), FreiCode.Trim());
+            FreiCode = "";
+            FreiCodeOffen = false;
             await Dienst.FreigabePruefenAsync();
             if (Dienst.Freigegeben == true)
             {
