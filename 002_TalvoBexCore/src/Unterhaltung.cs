@@ -46,8 +46,8 @@ public sealed class Unterhaltung
     public void TitelAusInhalt()
     {
         var text = Beitraege.FirstOrDefault(b => b.Rolle == "user")?.Text?.Trim();
-        // Mitgeschickte Dateien stehen als <datei>-Blöcke vor der Frage; der Titel kommt aus der Frage.
-        text = Regex.Replace(text ?? "", "<datei name=\"[^\"]*\">.*?</datei>\\s*", "", RegexOptions.Singleline);
+        // Der Titel kommt aus der Frage, nicht aus den mitgeschickten Dateien davor.
+        text = OhneDateien(text ?? "");
         // With no own post or only whitespace, the previous title stays unchanged.
         if (string.IsNullOrEmpty(text)) return;
         var zeile = text.Split('\n')[0].Trim();
@@ -55,6 +55,9 @@ public sealed class Unterhaltung
         // 60-character line becomes 47 characters, trailing spaces removed, then "…".
         Titel = zeile.Length <= 48 ? zeile : zeile[..47].TrimEnd() + "…";
     }
+
+    /// <summary>Der Text ohne die mitgeschickten &lt;datei&gt;-Blöcke, die vor der Frage stehen.</summary>
+    public static string OhneDateien(string text) => Regex.Replace(text, "<datei name=\"[^\"]*\">.*?</datei>\\s*", "", RegexOptions.Singleline);
 
     public string Id { get; set; } = Guid.NewGuid().ToString("n");
 

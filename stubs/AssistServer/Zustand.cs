@@ -213,14 +213,17 @@ public sealed class Zustand(IConfiguration einstellungen)
         lock (_sperre)
             foreach (var satz in saetze)
             {
-                var schluessel = satz.TrimEnd('.', '!', '?').ToLowerInvariant();
+                var schluessel = Schluessel(satz);
                 if (p.Verworfen.Contains(schluessel)) continue;
-                if (p.Gelernt.FirstOrDefault(g => g.Aussage.TrimEnd('.', '!', '?').Equals(schluessel, StringComparison.OrdinalIgnoreCase)) is { } bekannt)
+                if (p.Gelernt.FirstOrDefault(g => Schluessel(g.Aussage) == schluessel) is { } bekannt)
                     bekannt.Gesehen++;
                 else
                     p.Gelernt.Add(new Beobachtung(++_letzteId, satz));
             }
     }
+
+    // Eine Aussage ohne Satzzeichen am Ende und Groß-/Kleinschreibung.
+    private static string Schluessel(string satz) => satz.TrimEnd('.', '!', '?').ToLowerInvariant();
 
     public bool Verwerfen(Profil p, long id)
     {
@@ -228,7 +231,7 @@ public sealed class Zustand(IConfiguration einstellungen)
         {
             if (p.Gelernt.FirstOrDefault(g => g.Id == id) is not { } b) return false;
             p.Gelernt.Remove(b);
-            p.Verworfen.Add(b.Aussage.TrimEnd('.', '!', '?').ToLowerInvariant());
+            p.Verworfen.Add(Schluessel(b.Aussage));
             return true;
         }
     }

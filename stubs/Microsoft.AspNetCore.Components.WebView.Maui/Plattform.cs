@@ -65,12 +65,9 @@ public static class Plattform
     private static async Task Ausliefern(HttpContext kontext, Browseransicht ansicht)
     {
         var uri = Basis(kontext) + kontext.Request.Path.Value!.TrimStart('/') + kontext.Request.QueryString;
-        if (!ansicht.Datei(uri, out var status, out var inhalt, out var kopf))
-        {
-            kontext.Response.StatusCode = status;
-            return;
-        }
+        var gefunden = ansicht.Datei(uri, out var status, out var inhalt, out var kopf);
         kontext.Response.StatusCode = status;
+        if (!gefunden) return;
         foreach (var (name, wert) in kopf) kontext.Response.Headers[name] = wert;
         await using (inhalt)
         {

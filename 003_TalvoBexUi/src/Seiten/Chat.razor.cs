@@ -1,4 +1,3 @@
-using System.Text.RegularExpressions;
 using Microsoft.AspNetCore.Components;
 using Microsoft.AspNetCore.Components.Forms;
 using Microsoft.AspNetCore.Components.Rendering;
@@ -1570,7 +1569,7 @@ public class Chat : ComponentBase, IDisposable
     /// ".*?" span line breaks inside a file's content.
     /// </summary>
     private static string Sichtbar(string text) =>
-        Regex.Replace(text, "<datei name=\"[^\"]*\">.*?</datei>\\s*", "", RegexOptions.Singleline).Trim();
+        Unterhaltung.OhneDateien(text).Trim();
 
     /// <summary>
     /// At most 10 files are taken, each up to 25 MB. OpenReadStream throws above that limit, and
