@@ -26,7 +26,8 @@ public static class ExcelErzeuger
         {
             // A single table takes the bare title; with several, each gets its running number,
             // e.g. "Kosten 2", to keep sheet names distinct.
-            var name = tabellen.Count == 1 ? Blattname(titel) : Blattname($"{titel} {index}");
+            var nummer = $" {index}";
+            var name = tabellen.Count == 1 ? Blattname(titel) : Blattname(titel + nummer, nummer.Length);
             var blatt = arbeitsmappe.Worksheets.Add(name);
 
             var zeile = 1;
@@ -85,14 +86,15 @@ public static class ExcelErzeuger
     }
 
     /// <summary>Bereinigt einen Blattnamen (verboten: []:*?/\) und kürzt auf 31 Zeichen.</summary>
-    private static string Blattname(string vorschlag)
+    private static string Blattname(string vorschlag, int ende = 0)
     {
         // A null proposal falls back to "Tabelle", and the characters Excel forbids in sheet names
         // are removed.
         var ungueltig = (vorschlag ?? "Tabelle").Where(c => !"[]:*?/\\".Contains(c)).ToArray();
         var name = new string(ungueltig).Trim();
         if (name.Length == 0) name = "Tabelle";
-        // Excel allows at most 31 characters in a sheet name, so longer names are cut off.
-        return name.Length > 31 ? name[..31] : name;
+        // Excel allows at most 31 characters in a sheet name, so longer names are cut off before
+        // their last `ende` characters (the running number), which stay at the end.
+        return name.Length > 31 ? name[..(31 - ende)] + name[^ende..] : name;
     }
 }
