@@ -131,11 +131,13 @@ public static class Dokumentmodell
                     ziel.Add(new Lauf(text.Content.ToString(), fett, kursiv));
                     break;
                 case EmphasisInline e:
-                    // Two or more delimiters count as bold and exactly one as italic, so ***x***
-                    // nests as bold around italic. The flags are only ever added on the way down,
-                    // never cleared.
-                    Sammeln(e, fett || e.DelimiterCount >= 2,
-                        kursiv || e.DelimiterCount == 1, ziel);
+                    // With * or _, two or more delimiters count as bold and exactly one as italic,
+                    // so ***x*** nests as bold around italic. The other delimiters (~, +, =, ^)
+                    // keep their text plain. The flags are only ever added on the way down, never
+                    // cleared.
+                    var betont = e.DelimiterChar is '*' or '_';
+                    Sammeln(e, fett || betont && e.DelimiterCount >= 2,
+                        kursiv || betont && e.DelimiterCount == 1, ziel);
                     break;
                 case LineBreakInline:
                     // A line break inside a paragraph becomes a single space, so the output never

@@ -1,4 +1,5 @@
 using System.Globalization;
+using System.Text.RegularExpressions;
 using ClosedXML.Excel;
 
 namespace TalvoBex.Export;
@@ -53,8 +54,11 @@ public static class ExcelErzeuger
                     // dropped, dots count as thousands separators and the comma as the decimal
                     // point, so "1.234,56 €" becomes 1234.56 and "12,5 %" becomes 12.5.
                     var zahl = wert.Replace("€", "").Replace("%", "").Replace(".", "").Replace(",", ".").Trim();
-                    // Empty cells and text that does not parse stay as plain text.
-                    if (wert.Length > 0 && double.TryParse(zahl, NumberStyles.Any, CultureInfo.InvariantCulture, out var n))
+                    // Empty cells, text that does not parse and text with a dot that does not
+                    // start a group of three digits (a date such as "12.03.2024", a version such
+                    // as "1.2.3") stay as plain text.
+                    if (wert.Length > 0 && !Regex.IsMatch(wert, @"\.(?!\d{3}(?!\d))")
+                        && double.TryParse(zahl, NumberStyles.Any, CultureInfo.InvariantCulture, out var n))
                     {
                         zelle.Value = n;   // echte Zahl → sortier- & rechenbar
                         // Only values that carried a euro sign get the currency format; other

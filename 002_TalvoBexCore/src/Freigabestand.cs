@@ -74,7 +74,9 @@ public sealed class Freigabestand
         if (_pfad.Length == 0) return;
         try
         {
-            Directory.CreateDirectory(Path.GetDirectoryName(_pfad)!);
+            // A bare file name has no folder to create; it is written in the working directory.
+            var ordner = Path.GetDirectoryName(_pfad);
+            if (!string.IsNullOrEmpty(ordner)) Directory.CreateDirectory(ordner);
             // Serializing this writes only the public properties ZuletztBestaetigt and Rechner;
             // the path itself is not stored.
             File.WriteAllText(_pfad, JsonSerializer.Serialize(this));

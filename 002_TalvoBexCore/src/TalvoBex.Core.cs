@@ -29,7 +29,11 @@ public sealed class AssistClient
         // A caller-supplied HttpClient is used as it is, so the Anmeldewaechter is not in its
         // handler chain and AnmeldungVerlangt never fires for it. BaseAddress and Timeout are
         // still overwritten on that client.
-        _http = http ?? new HttpClient(new Anmeldewaechter(this) { InnerHandler = new HttpClientHandler() });
+        // Header values go out as UTF-8, so a user or machine name with an umlaut can be sent.
+        _http = http ?? new HttpClient(new Anmeldewaechter(this)
+        {
+            InnerHandler = new SocketsHttpHandler { RequestHeaderEncodingSelector = (_, _) => System.Text.Encoding.UTF8 }
+        });
         _http.BaseAddress = new Uri(marke.Server.TrimEnd('/') + "/");
 
         // Die Zeitgrenze liegt am Server, damit eine gestreamte

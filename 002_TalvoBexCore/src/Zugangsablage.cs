@@ -7,7 +7,7 @@ namespace TalvoBex.Core;
 
 /// Hält den Geräte-Zugang auf der Festplatte. Unter Windows wird er mit DPAPI für den
 /// aktuellen Benutzer verschlüsselt; ist die Verschlüsselung nicht verfügbar, wird der Zugang
-/// unverschlüsselt abgelegt.
+/// unverschlüsselt abgelegt, nur für den Benutzer les- und schreibbar.
 public sealed class Zugangsablage
 {
     /// <summary>
@@ -55,6 +55,13 @@ public sealed class Zugangsablage
             var geschuetzt = OperatingSystem.IsWindows()
                 ? ProtectedData.Protect(bytes, Zusatz, DataProtectionScope.CurrentUser)
                 : bytes;
+            // Elsewhere the file is made readable by its owner alone before the credential is
+            // written into it.
+            if (!OperatingSystem.IsWindows())
+            {
+                using (File.Create(_pfad)) { }
+                File.SetUnixFileMode(_pfad, UnixFileMode.UserRead | UnixFileMode.UserWrite);
+            }
             File.WriteAllBytes(_pfad, geschuetzt);
         }
         catch { /* Ablage nicht möglich */ }

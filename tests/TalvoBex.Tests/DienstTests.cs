@@ -163,8 +163,12 @@ public class DienstTests
 
         Assert.Equal([erste], u.Dienst.Suchen("erste"));
         Assert.Equal(2, u.Dienst.Suchen("antwort").Count);
+        // Schreibt der Server das Anonymisieren inzwischen vor, gilt es auch für die ohne Haken gesicherte.
+        u.Server.Wege["GET api/config"] = _ => Gegenstelle.Json("""{"models":[{"id":"claude","name":"Claude"}],"anonymPflicht":true}""");
+        await u.Dienst.ModelleLadenAsync();
         u.Dienst.Oeffnen(erste);
         Assert.Same(erste, u.Dienst.Aktuell);
+        Assert.True(u.Dienst.Anonymisieren);
 
         // Dieselbe Wertung noch einmal hebt sie auf; gesichert wird jedes Mal.
         var antwort = erste.Beitraege[1];

@@ -76,10 +76,11 @@ public class ExportTests
     public void Excel_macht_Zahlen_und_ein_Blatt_je_Tabelle()
     {
         using var mappe = new XLWorkbook(new MemoryStream(ExcelErzeuger.Bauen(Antwort, "Kosten: [Q1]/2025 mit sehr langem Namen")));
-        using var zwei = new XLWorkbook(new MemoryStream(ExcelErzeuger.Bauen(Antwort + "\n\n| A |\n|---|\n| 3 |", "Kosten")));
+        using var zwei = new XLWorkbook(new MemoryStream(ExcelErzeuger.Bauen(Antwort + "\n\n| A |\n|---|\n| 3 |\n| 12.03.2024 |", "Kosten")));
         using var lang = new XLWorkbook(new MemoryStream(ExcelErzeuger.Bauen(Antwort + "\n\n| A |\n|---|\n| 3 |", "Kostenvergleich der Standorte Nord und Süd")));
 
         Assert.Equal(["Kosten 1", "Kosten 2"], zwei.Worksheets.Select(w => w.Name));
+        Assert.Equal("12.03.2024", zwei.Worksheet(2).Cell(3, 1).GetString());
         Assert.Equal(["Kostenvergleich der Standorte 1", "Kostenvergleich der Standorte 2"], lang.Worksheets.Select(w => w.Name));
         var blatt = mappe.Worksheet(1);
         Assert.Equal("Kosten Q12025 mit sehr langem N", blatt.Name);

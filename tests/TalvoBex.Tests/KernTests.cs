@@ -90,7 +90,8 @@ public class KernTests
     {
         // Nur die eigene Handlerkette des Clients wacht darüber, darum ein echter Server auf Loopback.
         using var schleife = new Schleife((401, """{"error":"x", "anmelden": true}"""), (401, """{"error":"Bitte neu anmelden.","anmelden":true}"""));
-        var client = new AssistClient(new Marke { Server = schleife.Adresse });
+        // Der Programmname mit Umlaut geht als Kopfzeile mit, wie ein Benutzername mit Umlaut.
+        var client = new AssistClient(new Marke { Server = schleife.Adresse, Name = "Bürgerbüro" });
         var gemeldet = 0;
         client.AnmeldungVerlangt += () => gemeldet++;
 
@@ -150,6 +151,8 @@ public class KernTests
         var pfad = Path.Combine(Directory.CreateTempSubdirectory().FullName, "z", "zugang.bin");
         new Zugangsablage(pfad).Speichern(" abc123 ");
         Assert.Equal("abc123", new Zugangsablage(pfad).Laden());
+        if (!OperatingSystem.IsWindows())
+            Assert.Equal(UnixFileMode.UserRead | UnixFileMode.UserWrite, File.GetUnixFileMode(pfad));
         new Zugangsablage(pfad).Speichern("");
         Assert.False(File.Exists(pfad));
         Assert.Equal("", new Zugangsablage(pfad).Laden());

@@ -303,10 +303,14 @@ public class OberflaecheTests
     {
         var u = new Umgebung();
         u.Server.Wege["GET api/steckbrief"] = _ => Gegenstelle.Json("""{"fertig":false,"pflicht":false}""");
-        u.Server.Wege["POST api/steckbrief/ueberspringen"] = _ => Gegenstelle.Json("""{"uebersprungen":1}""");
+        var erreichbar = false;
+        u.Server.Wege["POST api/steckbrief/ueberspringen"] = _ => erreichbar ? Gegenstelle.Json("""{"uebersprungen":1}""") : throw new HttpRequestException("Keine Verbindung");
         using var ctx = u.Oberflaeche();
         var cut = Starten(ctx, u);
 
+        await Knopf(cut, "Später").ClickAsync(new());
+        Assert.Equal("Das Verschieben hat nicht geklappt: Keine Verbindung", cut.Find(".aufnahme .fehler").TextContent);
+        erreichbar = true;
         await Knopf(cut, "Später").ClickAsync(new());
         Assert.Empty(cut.FindAll(".aufnahmeschatten"));
         Assert.Contains(u.Server.Anfragen, a => a.Weg == "POST api/steckbrief/ueberspringen");

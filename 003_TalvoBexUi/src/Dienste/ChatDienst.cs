@@ -189,8 +189,9 @@ public sealed class ChatDienst
         // Gemerktes Modell stellen.
         if (!string.IsNullOrEmpty(u.Anbieter)) Modell = u.Anbieter;
         _anonWunsch = u.Anonymisieren;
-        // Für die Standard-KI nicht übernehmen — die bleibt im Haus.
-        Anonymisieren = !AnonErzwungen && u.Anonymisieren;
+        // Für die Standard-KI nicht übernehmen — die bleibt im Haus. Eine Pflicht des Servers
+        // gilt vor dem Gemerkten.
+        Anonymisieren = !AnonErzwungen && (AnonPflicht || u.Anonymisieren);
         Melden();
     }
 
@@ -259,20 +260,22 @@ public sealed class ChatDienst
 
     public async Task<Formulierungshilfe?> BeratungAsync(Beitrag frage, Beitrag antwort, string kritik)
     {
-        if (Aktuell == null) return null;
+        // The conversation is taken once, so the session and the cost land on it even when another
+        // one is opened while the request runs.
+        if (Aktuell is not { } u) return null;
         Fehler = null; BeratungLaeuft = true; Melden();
         try
         {
-            var h = await _client.PromptHilfeAsync(frage.Text, antwort.Text, kritik, Modell, Anonymisieren, Aktuell.AnonSitzung);
+            var h = await _client.PromptHilfeAsync(frage.Text, antwort.Text, kritik, Modell, Anonymisieren, u.AnonSitzung);
             // The server may return a new anonymisation session. Keeping it makes later requests
             // use the same placeholders.
-            if (h.Sitzung is { } s) Aktuell.AnonSitzung = s;
+            if (h.Sitzung is { } s) u.AnonSitzung = s;
             if (h.Euro > 0)
             {
                 // Costs are added up on the answer. For example, 0.02 already stored plus 0.01
                 // gives 0.03.
                 antwort.Euro = (antwort.Euro ?? 0) + h.Euro;
-                if (Aktuell is { } u) _speicher.Sichern(u);
+                _speicher.Sichern(u);
             }
             return h;
         }

@@ -345,8 +345,8 @@ namespace TalvoBex.Ui.Teile
                 return;
             }
 
-            // An empty question with no final text means a request is still pending or has failed.
-            // A waiting message is shown in place of an empty form.
+            // An empty question with no final text means a request is still pending. A waiting
+            // message is shown in place of an empty form.
             if (string.IsNullOrEmpty(Frage))
             {
                 builder.AddMarkupContent(113, "<p class=\"anleitung\">Einen Moment …</p>");
@@ -538,16 +538,19 @@ namespace TalvoBex.Ui.Teile
             catch (Exception e)
             {
                 Fehler = "Das hat gerade nicht geklappt: " + e.Message;
+                // Without a question yet, the step before is shown again, so its button tries anew.
+                if (Frage.Length == 0) Schritt = Tiefe == "ausfuehrlich" ? Phase.Material : Phase.Wegwahl;
             }
             finally { Laeuft = false; }
         }
 
         async Task Weiter()
         {
-            // The answer is appended before the request and is not removed if the request fails,
-            // so pressing again adds the same question a second time.
+            // The answer is appended before the request and taken back if the request fails, so
+            // pressing again does not add the same question a second time.
             Bisher.Add((Frage, Antwort.Trim()));
             await Naechste();
+            if (Fehler != null) Bisher.RemoveAt(Bisher.Count - 1);
         }
 
         async Task Weiss()
@@ -556,6 +559,7 @@ namespace TalvoBex.Ui.Teile
             // answered rather than missing.
             Bisher.Add((Frage, "weiß ich nicht"));
             await Naechste();
+            if (Fehler != null) Bisher.RemoveAt(Bisher.Count - 1);
         }
 
         async Task Sichern()
@@ -578,9 +582,18 @@ namespace TalvoBex.Ui.Teile
         async Task Spaeter()
         {
             // Postponement is recorded before the parent is notified. If it throws, Verschoben is
-            // not raised.
-            await Dienst.AufnahmeVerschiebenAsync();
-            await Verschoben.InvokeAsync();
+            // not raised and the error is shown instead.
+            Laeuft = true; Fehler = null;
+            try
+            {
+                await Dienst.AufnahmeVerschiebenAsync();
+                await Verschoben.InvokeAsync();
+            }
+            catch (Exception e)
+            {
+                Fehler = "Das Verschieben hat nicht geklappt: " + e.Message;
+            }
+            finally { Laeuft = false; }
         }
 
         async Task Taste(KeyboardEventArgs e)
