@@ -54,9 +54,10 @@ public static class Werkstatt
             return new { fertig = false, frage = Fragen[bisher.Count].Frage, beispiel = "Zum Beispiel: " + Fragen[bisher.Count].Beispiel };
 
         string Antwort(int i) => i < bisher.Count && bisher[i].Antwort != "weiß ich nicht" ? bisher[i].Antwort.Trim() : "";
-        var teile = new[] { ("Aufgabe", 0), ("Zu tun mit", 1), ("Schreibt vor allem", 2) }
-            .Where(t => Antwort(t.Item2).Length > 0).Select(t => $"{t.Item1}: {Antwort(t.Item2)}").ToList();
+        var punkte = new[] { ("Aufgabe", 0), ("Zu tun mit", 1), ("Schreibt vor allem", 2) };
+        var teile = punkte.Where(t => Antwort(t.Item2).Length > 0).Select(t => $"{t.Item1}: {Antwort(t.Item2)}").ToList();
         if (material.Length > 0) teile.Add("Aus den eigenen Unterlagen: " + (material.Length > 300 ? material[..300] + " …" : material));
+        if (teile.Count == 0) teile.Add("Noch offen: " + string.Join(", ", punkte.Select(t => t.Item1)));
         var regeln = new[] { ("Ton", 3), ("Immer", 4), ("Nie", 5) }
             .Where(t => Antwort(t.Item2).Length > 0).Select(t => $"{t.Item1}: {Antwort(t.Item2)}");
         return new { fertig = true, text = string.Join("\n", teile), anleitung = string.Join("\n", regeln) };
