@@ -94,8 +94,8 @@ public static class ExcelErzeuger
     {
         // A null proposal falls back to "Tabelle", and the characters Excel forbids in sheet names
         // are removed.
-        var ungueltig = (vorschlag ?? "Tabelle").Where(c => !"[]:*?/\\".Contains(c)).ToArray();
-        var name = new string(ungueltig).Trim();
+        var gueltig = (vorschlag ?? "Tabelle").Where(c => !"[]:*?/\\".Contains(c)).ToArray();
+        var name = new string(gueltig).Trim();
         if (name.Length == 0) name = "Tabelle";
         // Excel allows at most 31 characters in a sheet name, so longer names are cut off before
         // their last `ende` characters (the running number), which stay at the end.

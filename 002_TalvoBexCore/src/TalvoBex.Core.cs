@@ -140,7 +140,7 @@ public sealed class AssistClient
     }
 
     // Die verfügbaren Modelle als (Kennung, Anzeigename). Setzt nebenbei AnonymPflicht.
-    public async Task<IReadOnlyList<(string, string)>> ModelleAsync(CancellationToken ct = default)
+    public async Task<IReadOnlyList<(string Wert, string Name)>> ModelleAsync(CancellationToken ct = default)
     {
         try
         {
@@ -153,8 +153,8 @@ public sealed class AssistClient
             AnonymPflicht = doc.RootElement.TryGetProperty("anonymPflicht", out var p) && p.ValueKind == JsonValueKind.True;
             if (!doc.RootElement.TryGetProperty("models", out var modelle)) return Array.Empty<(string, string)>();
             return modelle.EnumerateArray()
-                .Select(m => (m.GetProperty("id").GetString() ?? "", m.GetProperty("name").GetString() ?? ""))
-                .Where(m => m.Item1.Length > 0)
+                .Select(m => (Wert: m.GetProperty("id").GetString() ?? "", Name: m.GetProperty("name").GetString() ?? ""))
+                .Where(m => m.Wert.Length > 0)
                 .ToList();
         }
         catch
@@ -164,7 +164,7 @@ public sealed class AssistClient
     }
 
     // Lädt einen Anhang hoch; der Server liefert den ausgelesenen Text.
-    public async Task<(string, string, int, bool)> AnhangAsync(byte[] daten, string dateiname, CancellationToken ct = default)
+    public async Task<(string Dateiname, string Text, int Zeichen, bool Bilderkennung)> AnhangAsync(byte[] daten, string dateiname, CancellationToken ct = default)
     {
         using var inhalt = new MultipartFormDataContent();
         // The upload field is named "file" here but "datei" for dictation, and each endpoint
@@ -425,13 +425,13 @@ public sealed class AssistClient
     }
 
     // Nächster Schritt der geführten Steckbrief-Aufnahme anhand der bisherigen Fragen und Antworten.
-    public async Task<Aufnahmeschritt> SteckbriefFrageAsync(IReadOnlyList<(string, string)> bisher, string tiefe = "kurz", string material = "", CancellationToken ct = default)
+    public async Task<Aufnahmeschritt> SteckbriefFrageAsync(IReadOnlyList<(string Frage, string Antwort)> bisher, string tiefe = "kurz", string material = "", CancellationToken ct = default)
     {
         using var anfrage = new HttpRequestMessage(HttpMethod.Post, "api/steckbrief/frage")
         {
             Content = JsonContent.Create(new
             {
-                bisher = bisher.Select(b => new { frage = b.Item1, antwort = b.Item2 }),
+                bisher = bisher.Select(b => new { frage = b.Frage, antwort = b.Antwort }),
                 tiefe,
                 material,
                 anbieter = "claude"
@@ -603,7 +603,7 @@ public sealed class AssistClient
     internal void AnmeldungVerlangtMelden() => AnmeldungVerlangt?.Invoke();
 
     // Lässt ein Bild erzeugen, wahlweise mit Vorlagenbildern. Liefert die Bilddaten.
-    public async Task<byte[]> BildAsync(string beschreibung, string format, string qualitaet = "auto", bool transparent = false, string dateiformat = "png", IReadOnlyList<(byte[], string)>? vorlagen = null, CancellationToken ct = default)
+    public async Task<byte[]> BildAsync(string beschreibung, string format, string qualitaet = "auto", bool transparent = false, string dateiformat = "png", IReadOnlyList<(byte[] Daten, string Art)>? vorlagen = null, CancellationToken ct = default)
     {
         using var anfrage = new HttpRequestMessage(HttpMethod.Post, "api/bild")
         {
@@ -616,7 +616,7 @@ public sealed class AssistClient
                 dateiformat,
                 vorlagen = vorlagen == null || vorlagen.Count == 0
                     ? null
-                    : vorlagen.Select(v => new { daten = Convert.ToBase64String(v.Item1), typ = v.Item2 }).ToList()
+                    : vorlagen.Select(v => new { daten = Convert.ToBase64String(v.Daten), typ = v.Art }).ToList()
             })
         };
         Kennung(anfrage);
@@ -636,19 +636,19 @@ public sealed class AssistClient
     private static Ereignis? Deute(string json)
     {
         using var doc = JsonDocument.Parse(json);
-        var hat = doc.RootElement;
+        var wurzel = doc.RootElement;
 
         // The keys are checked in this order and the first one present decides the event type. A
         // line carrying both "t" and "error" yields only text.
-        if (hat.TryGetProperty("t", out var t))
+        if (wurzel.TryGetProperty("t", out var t))
             return new Ereignis.Text(t.GetString() ?? "");
 
-        if (hat.TryGetProperty("phase", out var phase))
+        if (wurzel.TryGetProperty("phase", out var phase))
             return new Ereignis.Phase(
                 phase.GetProperty("id").GetString() ?? "",
                 phase.GetProperty("text").GetString() ?? "");
 
-        if (hat.TryGetProperty("anon", out var a))
+        if (wurzel.TryGetProperty("anon", out var a))
         {
             var n = a.TryGetProperty("ersetzungen", out var er) ? er.GetInt32() : 0;
             var llm = a.TryGetProperty("llmGenutzt", out var lm) && lm.GetBoolean();
@@ -657,7 +657,7 @@ public sealed class AssistClient
             return new Ereignis.Anonymisiert(n, llm, s);
         }
 
-        if (hat.TryGetProperty("kosten", out var k))
+        if (wurzel.TryGetProperty("kosten", out var k))
         {
             var bekannt = k.GetProperty("bekannt").GetBoolean();
             // The euro value stays null when the field is absent or JSON null, as distinct from a
@@ -670,7 +670,7 @@ public sealed class AssistClient
             return new Ereignis.Kosten(bekannt, euro, ein, aus, modell);
         }
 
-        if (hat.TryGetProperty("error", out var fehler))
+        if (wurzel.TryGetProperty("error", out var fehler))
             return new Ereignis.Fehler(fehler.GetString() ?? "Unbekannter Fehler");
 
         // An unknown shape yields null, and FrageAsync does not emit anything for it.

@@ -15,11 +15,11 @@ public sealed class DateiAblage : IDateiAblage
         var pfad = Path.Combine(zielordner, dateiname);
         // gleichnamig vorhanden → mit Zähler statt stillschweigend zu überschreiben
         var grund = Path.GetFileNameWithoutExtension(dateiname);
-        var hülle = Path.GetExtension(dateiname);
+        var endung = Path.GetExtension(dateiname);
         // Numbering starts at 2. For example, "bericht.pdf" becomes "bericht (2).pdf", then
         // "bericht (3).pdf", and the loop stops at the first free name.
         for (int i = 2; File.Exists(pfad);)
-            pfad = Path.Combine(zielordner, $"{grund} ({i++}){hülle}");
+            pfad = Path.Combine(zielordner, $"{grund} ({i++}){endung}");
         // The file is fully written before it is launched.
         await File.WriteAllBytesAsync(pfad, daten);
         // das Betriebssystem öffnet, was es kennt; kein Viewer in der App

@@ -15,20 +15,20 @@ internal static class MarkeLeser
 
         // Missing keys and empty values both yield the fallback. For example, MarkeFarbe set to ""
         // gives "#1a4b8c".
-        string v(string name, string ersatz = "") =>
+        string Wert(string name, string ersatz = "") =>
             werte.TryGetValue(name, out var x) && x.Length > 0 ? x : ersatz;
 
         return new Marke
         {
-            Name     = v("MarkeName", "Assist"),
-            Kunde    = v("MarkeKunde"),
-            Kuerzel  = v("MarkeKuerzel", "AS"),
-            Zeichen  = v("MarkeZeichen"),
-            Fassung  = v("MarkeFassung", "0.0.0"),
-            Farbe    = v("MarkeFarbe", "#1a4b8c"),
-            Farbe2   = v("MarkeFarbe2"),
-            Server   = v("MarkeServer"),
-            Schluessel = v("MarkeSchluessel"),
+            Name     = Wert("MarkeName", "Assist"),
+            Kunde    = Wert("MarkeKunde"),
+            Kuerzel  = Wert("MarkeKuerzel", "AS"),
+            Zeichen  = Wert("MarkeZeichen"),
+            Fassung  = Wert("MarkeFassung", "0.0.0"),
+            Farbe    = Wert("MarkeFarbe", "#1a4b8c"),
+            Farbe2   = Wert("MarkeFarbe2"),
+            Server   = Wert("MarkeServer"),
+            Schluessel = Wert("MarkeSchluessel"),
         };
     }
 }

@@ -30,9 +30,7 @@ public static class MauiProgram
         // This runs first, so the variable exists before any page creates the web view.
         WebansichtOrdner();
         var builder = MauiApp.CreateBuilder();
-        builder
-            .UseMauiApp<App>()
-            ;
+        builder.UseMauiApp<App>();
 
         builder.Services.AddMauiBlazorWebView();
 

@@ -209,5 +209,5 @@ public sealed class Arbeitsschritt
     public System.DateTimeOffset? Ende { get; set; }
 
     /// <summary>Bisherige oder gesamte Laufzeit des Schritts</summary>
-    public System.TimeSpan Dauer => (Ende is {} errende ? errende : System.DateTimeOffset.Now) - Start;
+    public System.TimeSpan Dauer => (Ende ?? System.DateTimeOffset.Now) - Start;
 }

@@ -266,18 +266,18 @@ public sealed class ChatDienst
         Fehler = null; BeratungLaeuft = true; Melden();
         try
         {
-            var h = await _client.PromptHilfeAsync(frage.Text, antwort.Text, kritik, Modell, Anonymisieren, u.AnonSitzung);
+            var hilfe = await _client.PromptHilfeAsync(frage.Text, antwort.Text, kritik, Modell, Anonymisieren, u.AnonSitzung);
             // The server may return a new anonymisation session. Keeping it makes later requests
             // use the same placeholders.
-            if (h.Sitzung is { } s) u.AnonSitzung = s;
-            if (h.Euro > 0)
+            if (hilfe.Sitzung is { } s) u.AnonSitzung = s;
+            if (hilfe.Euro > 0)
             {
                 // Costs are added up on the answer. For example, 0.02 already stored plus 0.01
                 // gives 0.03.
-                antwort.Euro = (antwort.Euro ?? 0) + h.Euro;
+                antwort.Euro = (antwort.Euro ?? 0) + hilfe.Euro;
                 _speicher.Sichern(u);
             }
-            return h;
+            return hilfe;
         }
         catch (Exception e) { Fehler = "Die Formulierungshilfe hat nicht geklappt: " + e.Message; return null; }
         finally { BeratungLaeuft = false; Melden(); }
@@ -288,9 +288,9 @@ public sealed class ChatDienst
         Fehler = null; AssistentLaeuft = true; Melden();
         try
         {
-            var u = await _client.AssistentFragenAsync(wunsch, Modell, Anonymisieren, Aktuell?.AnonSitzung);
-            if (u.Sitzung != null && Aktuell != null) Aktuell.AnonSitzung = u.Sitzung;
-            return u;
+            var fragen = await _client.AssistentFragenAsync(wunsch, Modell, Anonymisieren, Aktuell?.AnonSitzung);
+            if (fragen.Sitzung != null && Aktuell != null) Aktuell.AnonSitzung = fragen.Sitzung;
+            return fragen;
         }
         catch (Exception e) { Fehler = "Der Assistent hat gerade nicht geantwortet: " + e.Message; return null; }
         finally { AssistentLaeuft = false; Melden(); }
@@ -301,10 +301,10 @@ public sealed class ChatDienst
         AssistentLaeuft = true; Melden();
         try
         {
-            var x = await _client.DateiIdeenAsync(name,
-                System.IO.Path.GetExtension(name).TrimStart('.').ToLowerInvariant(), text, Modell, Anonymisieren, Aktuell?.AnonSitzung);
-            if (x.Sitzung != null && Aktuell != null) Aktuell.AnonSitzung = x.Sitzung;
-            return x;
+            var ideen = await _client.DateiIdeenAsync(name,
+                Path.GetExtension(name).TrimStart('.').ToLowerInvariant(), text, Modell, Anonymisieren, Aktuell?.AnonSitzung);
+            if (ideen.Sitzung != null && Aktuell != null) Aktuell.AnonSitzung = ideen.Sitzung;
+            return ideen;
         }
         catch { return null; }
         finally { AssistentLaeuft = false; Melden(); }

@@ -458,13 +458,12 @@ public class Chat : ComponentBase, IDisposable
             builder.CloseElement();
         }
 
-        // Item2 false means only the rule-based replacement ran. Item1 is the number of items
-        // replaced.
-        if (Dienst.AnonInfo is { } anon && !anon.Item2)
+        // Without the model only the rule-based replacement ran.
+        if (Dienst.AnonInfo is { } anon && !anon.ModellGenutzt)
         {
             builder.OpenElement(820, "div");
             builder.AddAttribute(821, "class", "warnung");
-            builder.AddContent(822, $"Achtung: nur {anon.Item1} Angaben nach festen Regeln ersetzt — die Namenserkennung war nicht erreichbar. Namen und Firmen können im gesendeten Text gestanden haben.");
+            builder.AddContent(822, $"Achtung: nur {anon.Ersetzungen} Angaben nach festen Regeln ersetzt — die Namenserkennung war nicht erreichbar. Namen und Firmen können im gesendeten Text gestanden haben.");
             builder.CloseElement();
         }
 
@@ -1597,12 +1596,12 @@ public class Chat : ComponentBase, IDisposable
             Speichert = false;
         }
 
-        // File ideas are requested for the largest attachment by size of its Item2 content, even
+        // File ideas are requested for the largest attachment by the length of its text, even
         // if it was not part of this selection.
         if (Dienst.Anhaenge.Count > 0)
         {
-            var groesster = Dienst.Anhaenge.OrderByDescending(x => x.Item2.Length).First();
-            Ideen = await Dienst.DateiIdeenAsync(groesster.Name, groesster.Item2);
+            var groesster = Dienst.Anhaenge.OrderByDescending(a => a.Text.Length).First();
+            Ideen = await Dienst.DateiIdeenAsync(groesster.Name, groesster.Text);
         }
     }
 
@@ -1828,7 +1827,7 @@ public class Chat : ComponentBase, IDisposable
                 ListeOffen = liste == "1";
             }
 
-            var schrift = await Js.InvokeAsync<string>("talvobex.gemerkt", "talvobex.schrift");
+            var schrift = await Js.InvokeAsync<string>("talvobex.gemerkt", Einstellungen.SchluesselSchrift);
             if (!string.IsNullOrEmpty(schrift))
             {
                 await Js.InvokeVoidAsync("talvobex.schrift", schrift);
@@ -1853,7 +1852,7 @@ public class Chat : ComponentBase, IDisposable
     {
         try
         {
-            var modell = await Js.InvokeAsync<string>("talvobex.gemerkt", "talvobex.modell");
+            var modell = await Js.InvokeAsync<string>("talvobex.gemerkt", Einstellungen.SchluesselModell);
             // A remembered model is applied only if the server still offers it and the current
             // conversation has no posts yet. This matches ModellFest, which locks the model once a
             // conversation has content.
@@ -1865,7 +1864,7 @@ public class Chat : ComponentBase, IDisposable
 
             // A stored "an" turns anonymisation on, except where the service already forces it.
             // The user can only switch it on here, never off.
-            if (await Js.InvokeAsync<string>("talvobex.gemerkt", "talvobex.anon") == "an" && !Dienst.AnonErzwungen)
+            if (await Js.InvokeAsync<string>("talvobex.gemerkt", Einstellungen.SchluesselAnon) == "an" && !Dienst.AnonErzwungen)
             {
                 Dienst.Anonymisieren = true;
             }

@@ -1,4 +1,3 @@
-using System.Reflection;
 using Microsoft.AspNetCore.Components;
 using Microsoft.AspNetCore.Components.Rendering;
 using Microsoft.AspNetCore.Components.Routing;
@@ -16,7 +15,7 @@ public class Routes : ComponentBase
         builder.AddComponentParameter(1, "AppAssembly", typeof(MauiProgram).Assembly);
         // Without this, the router would not find @page components from TalvoBex.Ui, such as Chat.
         builder.AddComponentParameter(2, "AdditionalAssemblies",
-            (IEnumerable<Assembly>)new[] { typeof(TalvoBex.Ui.Seiten.Chat).Assembly });
+            new[] { typeof(TalvoBex.Ui.Seiten.Chat).Assembly });
         builder.AddAttribute(3, "Found", (RenderFragment<RouteData>)(routeData => inhalt =>
         {
             inhalt.OpenComponent<RouteView>(4);
