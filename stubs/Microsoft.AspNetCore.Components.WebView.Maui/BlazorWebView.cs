@@ -1,5 +1,5 @@
 // Stellvertreter für Microsoft.AspNetCore.Components.WebView.Maui und die WebView2-Namen, die
-// 004_TalvoBexApp aufruft. Ohne MAUI-Arbeitslast, WinUI und WebView2 gibt es keine eingebaute
+// src/TalvoBex.App aufruft. Ohne MAUI-Arbeitslast, WinUI und WebView2 gibt es keine eingebaute
 // Webansicht: Plattform.cs stellt die Seite über eine Loopback-Adresse bereit, ein Browser zeigt sie.
 using System.Collections.ObjectModel;
 using Microsoft.AspNetCore.Components.WebView;

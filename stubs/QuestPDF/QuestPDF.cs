@@ -1,5 +1,5 @@
 // Stellvertreter für QuestPDF, das keine hier erreichbare Paketquelle führt. Er bietet nur die
-// Glieder, die 001_TalvoBexExport/src/PdfErzeuger.cs aufruft, und baut aus ihnen einen Baum von
+// Glieder, die src/TalvoBex.Export/PdfErzeuger.cs aufruft, und baut aus ihnen einen Baum von
 // Behältern; Satz.cs setzt ihn mit MigraDocCore und PdfSharpCore als PDF.
 using QuestPDF.Fluent;
 using QuestPDF.Helpers;

@@ -12,7 +12,7 @@ public class AppTests
         var hier = new DirectoryInfo(AppContext.BaseDirectory);
         var wurzel = hier;
         while (!File.Exists(Path.Combine(wurzel.FullName, "TalvoBex.slnx"))) wurzel = wurzel.Parent!;
-        var app = Path.Combine(wurzel.FullName, "004_TalvoBexApp", "src", "bin", hier.Parent!.Name, hier.Name, "TalvoBex.App.dll");
+        var app = Path.Combine(wurzel.FullName, "src", "TalvoBex.App", "bin", hier.Parent!.Name, hier.Name, "TalvoBex.App.dll");
         var daten = Directory.CreateTempSubdirectory().FullName;
 
         var start = new ProcessStartInfo("dotnet", [app, "--urls", "http://127.0.0.1:0"]) { RedirectStandardOutput = true };
